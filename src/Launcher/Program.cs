@@ -67,7 +67,7 @@ namespace TorteNo.Launcher
         [STAThread]
         static int Main(string[] args)
         {
-            var self = Process.GetCurrentProcess().MainModule.FileName;
+            var self = typeof(Program).Assembly.Location;
             // Rebuilds the command line for the restart after a self-update, dropping "--shot" and
             // the value after it and quoting any argument that holds a space. IndexOf finds the
             // first match, so a repeated argument is judged by its first position.
@@ -196,7 +196,7 @@ namespace TorteNo.Launcher
             // Only a strictly newer version updates; an equal or older one is left alone.
             if (Patching.Patch.CompareVersions(info.Version, Version) <= 0) return false;
 
-            var self = Process.GetCurrentProcess().MainModule.FileName;
+            var self = typeof(Program).Assembly.Location;
             status("Updating the launcher to " + info.Version + "...");
             var bytes = await Updater.Get(Source.TrimEnd('/') + "/" + info.Url, ct);
             // Exact string comparison, so info.Sha256 must be in the same form Patch.Sha256
@@ -227,7 +227,7 @@ namespace TorteNo.Launcher
         {
             void Line(string line) { Console.WriteLine(line); if (log != null) File.AppendAllText(log, line + Environment.NewLine); }
             // Must come before any output, or Console.WriteLine has no console to write to.
-            AttachConsole(-1); // join the parent console, so output is visible from a shell
+            try { AttachConsole(-1); } catch (Exception) { } // join the parent console, so output is visible from a shell
             try
             {
                 var u = new Updater(Source, dir);
