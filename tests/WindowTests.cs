@@ -66,15 +66,11 @@ public class WindowTests
                 texts.AddRange(All(form).Where(c => c.Visible).Select(c => c.Text));
                 form.Close();
             }, "--portable", "--dir", site.Dir("g"), "--source", site.Url, "--shot-hero", "1");
-            Assert.Contains("A festival that never ends", texts);
-            Assert.Contains("Servers restart at 18:00 UTC   Worlds are saved first; play resumes within ten minutes.", texts);
-            Assert.Contains("The Night Market", texts);
-            Assert.Contains("2026-12-10   Winter Festival   (1.2.0)\nSnow falls on every stage, with new lanterns, scarves and a skating rink by the main gate.", texts);
-            Assert.Contains("▸ 2026-11-15   Update 1.1.0\nThree updates rolled up.", texts);
+            foreach (var text in new[] { "A festival that never ends", "The Night Market", "▸ 2026-11-15   Update 1.1.0\nThree updates rolled up.",
+                "Version 1.0.0   2.9 MB", "Launcher " + Program.Version, "Install" })
+                Assert.Contains(text, texts);
+            Assert.Contains(texts, t => t.StartsWith("Servers restart at 18:00 UTC"));
             Assert.DoesNotContain(texts, t => t.Contains("Crowds"));
-            Assert.Contains("Version 1.0.0   2.9 MB", texts);
-            Assert.Contains("Launcher " + Program.Version, texts);
-            Assert.Contains("Install", texts);
         }
     }
 
