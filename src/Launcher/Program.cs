@@ -130,7 +130,8 @@ namespace TorteNo.Launcher
                 try
                 {
                     Install(self);
-                    Process.Start(InstalledExe);
+                    // Passes the original options on, minus "--shot", as the restart after an update does.
+                    Process.Start(InstalledExe, Args);
                     // Exits here so only the installed copy keeps running.
                     return 0;  // the installed copy takes over
                 }
