@@ -6,7 +6,7 @@ using TorteNo.Patching;
 namespace TorteNo.Launcher {
     [DataContract]
     public sealed class LauncherSettings {
-        // Choices offered for the download cache limit; 0 = unlimited.
+        // Choices offered for the download speed limit, in MB/s; 0 = unlimited.
         public static readonly int[] LimitChoices = { 0, 2, 5, 10, 25, 50 };
         [DataMember(Name = "limitMb")]  public int  LimitMb;
         // Keep the launcher open. Off by default.
