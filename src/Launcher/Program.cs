@@ -191,7 +191,7 @@ namespace TorteNo.Launcher
         /// <summary>Checks for and applies a launcher update from the manifest, then asks
         /// the caller to restart. Returns false when there is nothing to do.</summary>
         public static async System.Threading.Tasks.Task<bool> SelfUpdate(
-            Patching.LauncherInfo info, Action<string> status, System.Threading.CancellationToken ct)
+            Patching.LauncherInfo info, Action<string> status, CancellationToken ct)
         {
             if (info == null || string.IsNullOrEmpty(info.Url)) return false;
             // Only a strictly newer version updates; an equal or older one is left alone.
@@ -242,11 +242,11 @@ namespace TorteNo.Launcher
                         Line(m);
                     last = m;
                 };
-                var channel = u.Channel(System.Threading.CancellationToken.None).GetAwaiter().GetResult();
+                var channel = u.Channel(CancellationToken.None).GetAwaiter().GetResult();
                 // "--repair" skips the up-to-date check and always runs a full pass.
                 if (!repair && u.UpToDate(channel)) { Line("up to date: " + channel.Version); return 0; }
                 var sw = Stopwatch.StartNew();
-                var manifest = u.Run(channel, repair, System.Threading.CancellationToken.None).GetAwaiter().GetResult();
+                var manifest = u.Run(channel, repair, CancellationToken.None).GetAwaiter().GetResult();
                 Line($"installed {manifest.Version}: {manifest.Files.Count} files, downloaded {Updater.Mb(u.Downloaded)} in {sw.Elapsed.TotalSeconds:0.0} s");
                 return 0;
             }
